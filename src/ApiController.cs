@@ -404,7 +404,7 @@ public partial class ApiController : MonoBehaviour
 
                     // The stored customer is the server's updated copy, so posee_credito reflects
                     // what was saved.
-                    DataManager.Instance.clienteConsultado = ClienteTraido; 
+                    DataManager.clienteConsultado = ClienteTraido;
                     OffCargaScreen.Raise();
                     RespuestaActualizarCreditoCliente.Raise();
 
