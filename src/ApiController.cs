@@ -290,9 +290,9 @@ public partial class ApiController : MonoBehaviour
         yield return ClientesRequest.SendWebRequest();
         string jsonString = ClientesRequest.downloadHandler.text;
 
-        // This clears clienteConsultado, but the success path writes
-        // DataManager.ParticularConsultado, so the two can differ after this call.
-        DataManager.clienteConsultado = null;
+        // Cleared before parsing, so a failed lookup leaves null here rather than the previously
+        // consulted person.
+        DataManager.ParticularConsultado = null;
 
         try
         {
@@ -437,7 +437,7 @@ public partial class ApiController : MonoBehaviour
     /// </summary>
     public IEnumerator ConsultarCreditoPorRutAPI( string rut)
     {
-        string url = DEFAULT_API + CONSULTAR_CREDITO_CLIENTE;
+        string url = DEFAULT_API + CONSULTAR_CREDITO_CLIENTE + "?rut=" + rut;
 
         UnityWebRequest creditoRequest = CreateRequestData(url, RequestType.GET, null);
         yield return creditoRequest.SendWebRequest();
@@ -609,7 +609,7 @@ public partial class ApiController : MonoBehaviour
     /// </summary>
     private IEnumerator ConsultarPersonaRoutine(string _rut)
     {
-        string url = DEFAULT_API + "/api/Persona/ConsultaPersona";
+        string url = DEFAULT_API + "api/Persona/ConsultaPersona";
         ConsultaPersonaViewModel credenciales = new ConsultaPersonaViewModel()
         {
             rut = _rut
