@@ -6,6 +6,7 @@ using UnityEngine.UI;
 using UnityEngine.Networking;
 using SimpleJSON;
 using System;
+using System.Globalization;
 
 public partial class ApiController : MonoBehaviour
 {
@@ -46,9 +47,8 @@ public partial class ApiController : MonoBehaviour
                 yield break;
             }
 
-            // If a field is missing or has the wrong type, this inner catch only logs it. The
-            // loading screen stays up, no response event is raised, and clienteConsultado stays
-            // null.
+            // If mapping the customer throws, this inner catch logs it, hides the loading screen
+            // and shows the error through Modal, and clienteConsultado stays null.
             try
             {
                 var DatosClienteGenerico = rawJson["objetoGenerico"];
@@ -79,6 +79,8 @@ public partial class ApiController : MonoBehaviour
             catch (Exception ex)
             {
                 Debug.Log("Error " + ex);
+                OffCargaScreen.Raise();
+                Modal.Raise(" Error : " + ex.Message);
             }
         }
         catch (Exception e)
@@ -164,6 +166,8 @@ public partial class ApiController : MonoBehaviour
             catch (Exception ex)
             {
                 Debug.Log("Error " + ex);
+                OffCargaScreen.Raise();
+                Modal.Raise(" Error : " + ex.Message);
             }
         }
         catch (Exception e)
@@ -264,10 +268,10 @@ public partial class ApiController : MonoBehaviour
         UnityWebRequest ClientesRequest = CreateRequestData(url, RequestType.GET, null);
         yield return ClientesRequest.SendWebRequest();
         var jsonString = ClientesRequest.downloadHandler.text;
-        var jsonRes = (JSONArray)JSON.Parse(jsonString);
 
         try
         {
+            var jsonRes = (JSONArray)JSON.Parse(jsonString);
             Debug.Log(jsonRes);
         }
         catch (Exception e)
@@ -474,9 +478,9 @@ public partial class ApiController : MonoBehaviour
                         ClientePoseeCredito = creditoGenerico["cliente_posee_credito"].AsBool,
                         ClienteIdTipoCliente = creditoGenerico["cliente_id_tipoCliente"].AsInt,
                         IdCredito = creditoGenerico["id_credito"].AsInt,
-                        Cupo = decimal.Parse((string)creditoGenerico["credito_cupo"]),
-                        CupoUtilizado = decimal.Parse((string)creditoGenerico["credito_cupo_utilizado"]),
-                        VencimientoPeriodo = decimal.Parse((string)creditoGenerico["credito_vencimiento_periodo"]),
+                        Cupo = decimal.Parse((string)creditoGenerico["credito_cupo"], CultureInfo.InvariantCulture),
+                        CupoUtilizado = decimal.Parse((string)creditoGenerico["credito_cupo_utilizado"], CultureInfo.InvariantCulture),
+                        VencimientoPeriodo = decimal.Parse((string)creditoGenerico["credito_vencimiento_periodo"], CultureInfo.InvariantCulture),
                         CreditoFechaAlta = !string.IsNullOrEmpty((string)creditoGenerico["credito_fecha_alta"])
                             ? DateTime.Parse((string)creditoGenerico["credito_fecha_alta"])
                             : (DateTime?)null,
@@ -488,7 +492,7 @@ public partial class ApiController : MonoBehaviour
                             : (DateTime?)null,
                         DiaPago = creditoGenerico["credito_dia_pago"].AsInt,
                         Interez = !string.IsNullOrEmpty((string)creditoGenerico["credito_interez"])
-                            ? float.Parse((string)creditoGenerico["credito_interez"])
+                            ? float.Parse((string)creditoGenerico["credito_interez"], CultureInfo.InvariantCulture)
                             : (float?)null
                     };
 
@@ -558,7 +562,7 @@ public partial class ApiController : MonoBehaviour
                         {
                             Id = creditoGenerico["id"].AsInt,
                             Fecha = DateTime.Parse((string)creditoGenerico["fecha"]),
-                            Monto = decimal.Parse((string)creditoGenerico["monto"]),
+                            Monto = decimal.Parse((string)creditoGenerico["monto"], CultureInfo.InvariantCulture),
                             IdDocumento = !string.IsNullOrEmpty((string)creditoGenerico["id_documento"])
                                 ? creditoGenerico["id_documento"].AsInt
                                 : (int?)null,
@@ -617,12 +621,11 @@ public partial class ApiController : MonoBehaviour
         UnityWebRequest personaRequest = CreateRequestData(url, RequestType.POST, credenciales);
         yield return personaRequest.SendWebRequest();
 
-        var rawJson = JSON.Parse(personaRequest.downloadHandler.text);
-
         DataManager.Instance.PersonaConsultada = null;
 
         try
         {
+            var rawJson = JSON.Parse(personaRequest.downloadHandler.text);
             bool success = rawJson["success"].AsBool;
 
 
@@ -705,13 +708,13 @@ public partial class ApiController : MonoBehaviour
         UnityWebRequest cargosRequest = CreateRequestData(url, RequestType.GET, null);
         yield return cargosRequest.SendWebRequest();
 
-        var rawJson = JSON.Parse(cargosRequest.downloadHandler.text);
         // The list is emptied before the response is checked, so every failure path leaves no job
         // positions.
         DataManager.Instance.LimpiarCargos();
 
         try
         {
+            var rawJson = JSON.Parse(cargosRequest.downloadHandler.text);
             // The array is read before success is checked. On an unsuccessful response it is
             // simply unused.
             var dataJson = rawJson["objetoGenerico"].AsArray;
@@ -845,13 +848,13 @@ public partial class ApiController : MonoBehaviour
 
         UnityWebRequest cajasRequest = CreateRequestData(url, RequestType.POST, idSucursalViewModel);
         yield return cajasRequest.SendWebRequest();
-        var rawJson = JSON.Parse(cajasRequest.downloadHandler.text);
 
         // Emptied before the success check, so an error leaves no registers listed.
         DataManager.cajasConsultadas.Clear();
 
         try
         {
+            var rawJson = JSON.Parse(cajasRequest.downloadHandler.text);
             // Verificar si la respuesta fue exitosa
             if (!rawJson["success"].AsBool)
             {

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -70,7 +71,7 @@ public partial class ApiController : MonoBehaviour
             {
                 Id = retiroJson["id"].AsInt,
                 Fecha = retiroJson["fecha"],
-                Monto = decimal.Parse((string)retiroJson["monto"])
+                Monto = decimal.Parse((string)retiroJson["monto"], CultureInfo.InvariantCulture)
             });
         }
         return retiros;
@@ -85,11 +86,11 @@ public partial class ApiController : MonoBehaviour
         UnityWebRequest sucursalesRequest = CreateRequestData(url, RequestType.GET, null);
         yield return sucursalesRequest.SendWebRequest();
 
-        var rawJson = JSON.Parse(sucursalesRequest.downloadHandler.text);
         DataManager.Instance.Sucursales.Clear();
 
         try
         {
+            var rawJson = JSON.Parse(sucursalesRequest.downloadHandler.text);
             if (!rawJson["success"].AsBool)
             {
                 OffCargaScreen.Raise();

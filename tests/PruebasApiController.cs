@@ -1,7 +1,9 @@
+using System.Globalization;
 using Xunit;
 
 // Each test creates ApiController and its event assets as the example does, runs calls against the
-// stand-in server and reads DataManager and the events raised, in order.
+// stand-in server and reads DataManager and the events raised, in order, on a device whose locale
+// writes decimals with a comma, while the server sends them with a dot.
 public class PruebasApiController : IClassFixture<Servidor>
 {
     readonly List<string> eventos = new();
@@ -11,6 +13,7 @@ public class PruebasApiController : IClassFixture<Servidor>
     {
         api = Anfitrion.Crear(eventos.Add);
         api.DEFAULT_API = servidor.Url;
+        CultureInfo.CurrentCulture = new CultureInfo("es-CL");
     }
 
     [Fact]
@@ -105,7 +108,8 @@ public class PruebasApiController : IClassFixture<Servidor>
         var credito = DataManager.Instance.CreditoClienteConsultado;
         Assert.Equal("Ana Rojas Díaz", credito.NombreCompleto);
         Assert.Equal(500000m, credito.Cupo);
-        Assert.Equal(120000m, credito.CupoUtilizado);
+        Assert.Equal(120000.5m, credito.CupoUtilizado);
+        Assert.Equal(1.5f, credito.Interez);
         Assert.Equal(new DateTime(2024, 6, 1), credito.CreditoFechaModificacion);
         Assert.Null(credito.CreditoFechaBaja);
         Assert.Equal(new[] { "OffCargaScreen", "RespuestaCreditoCliente" }, eventos);
@@ -117,7 +121,7 @@ public class PruebasApiController : IClassFixture<Servidor>
         api.ConsultarHistorialCredito(1);
         var historial = DataManager.Instance.HistorialCredito;
         Assert.Equal(new[] { "Compra", "Abono", "Compra" }, historial.Select(movimiento => movimiento.TipoMovimientoNombre));
-        Assert.Equal(50000m, historial[1].Monto);
+        Assert.Equal(50000.5m, historial[1].Monto);
         Assert.Null(historial[1].IdDocumento);
         Assert.Equal("Pago en efectivo", historial[1].Comentario);
         Assert.Equal(new[] { "OffCargaScreen", "RespuestaHistorialCredito" }, eventos);
@@ -149,7 +153,7 @@ public class PruebasApiController : IClassFixture<Servidor>
     public void TraerRetiros_LeeLosDeLaCajaYElMes()
     {
         api.TraerRetirosPorMesYCaja(1, 1, 11, 2026);
-        Assert.Equal(new[] { 150000m, 200000m }, DataManager.Instance.retirosDelMes.Select(retiro => retiro.Monto));
+        Assert.Equal(new[] { 150000.5m, 200000m }, DataManager.Instance.retirosDelMes.Select(retiro => retiro.Monto));
         Assert.Equal(new[] { "RetirosMensualesRecibidos", "OffCargaScreen" }, eventos);
     }
 
