@@ -555,9 +555,8 @@ public partial class ApiController : MonoBehaviour
 
                     // If objetoGenerico is not an array, this loop runs zero times and an empty
                     // history is reported as received.
-                    foreach (var item in arrayGenerico.AsArray)
+                    foreach (JSONNode creditoGenerico in arrayGenerico.AsArray)
                     {
-                        var creditoGenerico = (JSONNode)item;
                         HistorialCreditoResult creditoHistorial = new HistorialCreditoResult
                         {
                             Id = creditoGenerico["id"].AsInt,
