@@ -789,8 +789,8 @@ public partial class ApiController : MonoBehaviour
         yield return retirosRequest.SendWebRequest();
         string jsonString = retirosRequest.downloadHandler.text;
 
-        // Cleared first. Line 732 then assigns a new list object, so code holding the old list
-        // reference does not see the new data.
+        // Cleared first. The assignment below then puts a new list object in its place, so code
+        // holding the old list reference does not see the new data.
         DataManager.Instance.retirosDelMes.Clear();
 
         try
